@@ -387,7 +387,7 @@ namespace IFSAurenaAgent
         {
             filename = AgentUtils.DefaultToDownloadFolder(filename);
             var finfo = new FileInfo(filename);
-            if (finfo.Extension.ToLower().Equals(".pdf") && (printpdfusingwindowsdefault == "False" || printpdfusingwindowsdefault == null))
+            if (finfo.Extension.ToLower().Equals(".pdf") && (printpdfusingwindowsdefault == "False" || string.IsNullOrEmpty(printpdfusingwindowsdefault)))
             {
                 // Use build-in print handling for pdf (with optional pdfium support)
                 var printer = new PrintHandler();

@@ -134,7 +134,7 @@ namespace IFSAurenaAgent
       whiteListChecked = true;
     }
 
-    private static string GetCertificateHash(String url){
+    internal static string GetCertificateHash(String url){
       ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
       var request = (http)WebRequest.Create(url);
