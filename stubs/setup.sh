@@ -12,6 +12,9 @@ if [ ! -f "$here/erp/cert.pem" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost \
     -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" -keyout "$here/erp/key.pem" -out "$here/erp/cert.pem" 2>/dev/null
 fi
+# Mono's BTLS store names a certificate by its subject's hash: drop an older localhost certificate first,
+# or cert-sync removes the new one along with it.
+rm -f ~/.config/.mono/new-certs/Trust/"$(openssl x509 -in "$here/erp/cert.pem" -noout -subject_hash)".*
 cert-sync --user "$here/erp/cert.pem" >/dev/null
 pgrep -x cupsd >/dev/null || cupsd
 for i in $(seq 20); do lpstat -r >/dev/null 2>&1 && break; sleep 0.5; done
