@@ -23,6 +23,7 @@ namespace IFSAurenaAgent.Tests
         public static readonly string Downloads = Path.Combine(Home, "Downloads");
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "agent-" + Guid.NewGuid().ToString("N"));
         private readonly Process process;
+        private readonly StringBuilder errors = new StringBuilder();
 
         // allowedHosts: the content of allowed_hosts.txt; null trusts the ERP stand-in on localhost
         public Agent(string allowedHosts = null)
@@ -41,10 +42,13 @@ namespace IFSAurenaAgent.Tests
                 WorkingDirectory = Folder,
                 UseShellExecute = false,
                 RedirectStandardInput = true,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             process = Process.Start(start);
+            process.ErrorDataReceived += (sender, line) => errors.AppendLine(line.Data);
+            process.BeginErrorReadLine();
         }
 
         public void Post(string name, object args, string server = Server)
@@ -67,10 +71,7 @@ namespace IFSAurenaAgent.Tests
 
         public JObject Reply()
         {
-            Stream output = process.StandardOutput.BaseStream;
-            var reply = Task.Run(() => Encoding.UTF8.GetString(Read(output, BitConverter.ToInt32(Read(output, 4), 0))));
-            Assert.True(reply.Wait(60000), "The agent did not answer.");
-            return JObject.Parse(reply.Result);
+            return Parse(Reading(), 60000);
         }
 
         public JObject Call(string name, params object[] args)
@@ -79,19 +80,41 @@ namespace IFSAurenaAgent.Tests
             return Reply();
         }
 
-        // Answers the dialog with that title under Xvfb: clicks at x, y in it, then types the text and Return, if any.
-        public static void Answer(string title, int x, int y, string text = null)
+        // Answers the dialog with that title under Xvfb until the agent replies: clicks at each x, y in it,
+        // then, if a text is given, puts it in place of the text there and presses Return.
+        public JObject Answer(string title, string text, params int[] clicks)
         {
-            Xdotool($"search --sync --name \"^{title}$\" sleep 2 mousemove --window %1 {x} {y} click 1" + (text == null ? "" : " sleep 0.5 type " + text));
-            if (text != null) Xdotool("key Return");
+            Task<string> reply = Reading();
+            for (int i = 0; i < 5 && !reply.IsCompleted; i++)
+            {
+                string actions = "";
+                for (int c = 0; c < clicks.Length; c += 2) actions += $" mousemove --window %1 {clicks[c]} {clicks[c + 1]} click 1 sleep 0.5";
+                Xdotool($"search --sync --name \"^{title}$\" sleep 1{actions}" + (text == null ? "" : " key End key --repeat 40 BackSpace type " + text));
+                if (text != null) Xdotool("sleep 1 key Return");
+                Task.WhenAny(reply, Task.Delay(5000)).Wait();
+            }
+            return Parse(reply, 30000);
         }
 
         private static void Xdotool(string args)
         {
             using (var xdotool = Process.Start("xdotool", args))
             {
-                Assert.True(xdotool.WaitForExit(30000));
+                if (!xdotool.WaitForExit(30000)) xdotool.Kill();
             }
+        }
+
+        private Task<string> Reading()
+        {
+            Stream output = process.StandardOutput.BaseStream;
+            return Task.Run(() => Encoding.UTF8.GetString(Read(output, BitConverter.ToInt32(Read(output, 4), 0))));
+        }
+
+        private JObject Parse(Task<string> reply, int timeout)
+        {
+            Task.WhenAny(reply, Task.Delay(timeout)).Wait();
+            Assert.True(reply.Status == TaskStatus.RanToCompletion, "The agent did not answer. " + errors);
+            return JObject.Parse(reply.Result);
         }
 
         public static void Store(string odata, byte[] content)
@@ -134,7 +157,7 @@ namespace IFSAurenaAgent.Tests
             for (int read = 0, n; read < count; read += n)
             {
                 n = stream.Read(buffer, read, count - read);
-                if (n <= 0) throw new EndOfStreamException("The agent closed its output.");
+                if (n <= 0) throw new EndOfStreamException();
             }
             return buffer;
         }

@@ -76,9 +76,8 @@ namespace IFSAurenaAgent.Tests
             using (var agent = new Agent())
             {
                 agent.Post("Upload", new[] { "Docs.svc/Upload(3)", "", "NO" });
-                Agent.Answer("Upload", 314, 363, chosen);
                 // The chooser's path has no drive letter, which CheckUpload refuses.
-                Assert.Equal("Can not open file. Illegal path.", (string)agent.Reply()["value"]);
+                Assert.Equal("Can not open file. Illegal path.", (string)agent.Answer("Upload", chosen, 314, 363)["value"]);
             }
         }
 

@@ -61,9 +61,7 @@ namespace IFSAurenaAgent.Tests
             using (var agent = new Agent())
             {
                 agent.Post("ChooseLocalFolder", new[] { "Where to?" });
-                Agent.Answer("Browse For Folder", 85, 72);
-                Agent.Answer("Browse For Folder", 175, 296);
-                Assert.Equal(Path.Combine(Agent.Home, "Desktop"), (string)agent.Reply()["value"]);
+                Assert.Equal(Path.Combine(Agent.Home, "Desktop"), (string)agent.Answer("Browse For Folder", null, 85, 72, 175, 296)["value"]);
             }
         }
 
@@ -75,11 +73,9 @@ namespace IFSAurenaAgent.Tests
             {
                 File.WriteAllText(Path.Combine(agent.Folder, chosen), "chosen");
                 agent.Post("ChooseLocalFile", new[] { "Pick a file", agent.Folder, "Text|*.txt" });
-                Agent.Answer("Pick a file", 314, 363, chosen);
-                Assert.Equal(Path.Combine(agent.Folder, chosen), (string)agent.Reply()["value"]);
+                Assert.Equal(Path.Combine(agent.Folder, chosen), (string)agent.Answer("Pick a file", chosen, 314, 363)["value"]);
                 agent.Post("ChooseLocalFile", new[] { "Pick another", "", "" });
-                Agent.Answer("Pick another", 521, 391);
-                Assert.Null((string)agent.Reply()["value"]);
+                Assert.Null((string)agent.Answer("Pick another", null, 521, 391)["value"]);
             }
         }
     }
