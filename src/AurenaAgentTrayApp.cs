@@ -33,7 +33,6 @@ namespace IFSAurenaAgent
         {
             notifyIcon.Icon = SystemIcons.Warning;
             notifyIcon.Text = problem.Length < 64 ? problem : problem.Substring(0, 63);
-            logger.log(problem);
         }
 
         // Each message is a 4-byte little-endian length and that many bytes of UTF-8 JSON, both ways.

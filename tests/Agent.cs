@@ -51,14 +51,14 @@ namespace IFSAurenaAgent.Tests
             process.BeginErrorReadLine();
         }
 
-        public void Post(string name, object args, string server = Server)
+        public void Post(string name, object args)
         {
             var request = new JObject
             {
                 ["command"] = new JObject { ["name"] = name, ["args"] = JToken.FromObject(args) },
                 ["context"] = new JObject
                 {
-                    ["url"] = server + "/main/ifsapplications/web/page/Documents", ["svc"] = Projections + "Docs.svc",
+                    ["url"] = Server + "/main/ifsapplications/web/page/Documents", ["svc"] = Projections + "Docs.svc",
                     ["cookies"] = "session=tests", ["useragent"] = "tests", ["title"] = "Documents", ["projection"] = "Docs", ["guid"] = "guid-" + name
                 }
             };
