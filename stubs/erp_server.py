@@ -49,8 +49,10 @@ class Handler(BaseHTTPRequestHandler):
 
     def do_PATCH(self):
         path, file = self.stored()
-        if file is None or self.refused():
-            return self.answer(405) if file is None else None
+        if file is None:
+            return self.answer(405)
+        if self.refused():
+            return
         body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
         os.makedirs(os.path.dirname(file), exist_ok=True)
         with open(file, "wb") as f:
