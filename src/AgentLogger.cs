@@ -51,7 +51,7 @@ namespace IFSAurenaAgent
 			foreach (string msg in msgs)
 			{
 				strb.Append(msg.Trim());
-				if (!msg.EndsWith("\n")) strb.Append("\n");
+				strb.Append("\n");
 			}
 			log(strb.ToString().Trim());
 		}
@@ -83,17 +83,20 @@ namespace IFSAurenaAgent
 			foreach (string msg in msgs)
 			{
 				strb.Append(msg.Trim());
-				if (!msg.EndsWith("\n")) strb.Append("\n");
+				strb.Append("\n");
 			}
 			return strb.ToString().Trim();
 		}
 
 		public string[] getLastEntries()
         {
-			string[] last = new string[buffer.Count];
-			last = buffer.ToArray();
-			buffer.Clear();
-			return last;
+			lock (threadlock)
+			{
+				string[] last = new string[buffer.Count];
+				last = buffer.ToArray();
+				buffer.Clear();
+				return last;
+			}
         }
 
 		public string[] getFullLog()

@@ -193,19 +193,22 @@ namespace IFSAurenaAgent
             dataProvider.initializeConnection(context, true);
             var dinfo = new FileInfo(filename);
             dinfo.Directory.Create(); // Make sure the folder already exists
-            if (System.IO.File.Exists(filename) && !string.IsNullOrEmpty(overwritereadonly) && "TRUE|YES|ON".Contains(overwritereadonly.ToUpper()))
+            if (System.IO.File.Exists(filename) && !string.IsNullOrEmpty(overwritereadonly) && "TRUE|YES|ON".Split('|').Contains(overwritereadonly.ToUpper()))
             {
                 // Make sure we can overwrite it
                 dinfo.IsReadOnly = false;
             }
 
-            using (FileStream fileStream = new FileStream(filename, FileMode.Create, FileAccess.ReadWrite))
+            using (FileStream fileStream = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.ReadWrite))
             {
                 try
                 {
-                    var responseStream = dataProvider.GetStreamAsync(AgentUtils.GetODataWithoutProjection(odata)).Result;
-                    responseStream.CopyTo(fileStream);
-                    if (!string.IsNullOrEmpty(setreadonly) && "TRUE|YES|ON".Contains(setreadonly.ToUpper()))
+                    using (var responseStream = dataProvider.GetStreamAsync(AgentUtils.GetODataWithoutProjection(odata)).Result)
+                    {
+                        fileStream.SetLength(0);
+                        responseStream.CopyTo(fileStream);
+                    }
+                    if (!string.IsNullOrEmpty(setreadonly) && "TRUE|YES|ON".Split('|').Contains(setreadonly.ToUpper()))
                     {
                         dinfo.IsReadOnly = true;
                     }
@@ -250,7 +253,7 @@ namespace IFSAurenaAgent
                 throw new Exception("File empty!");
             }
 
-            if (!string.IsNullOrEmpty(removefile) && "TRUE|YES|ON".Contains(removefile.ToUpper()))
+            if (!string.IsNullOrEmpty(removefile) && "TRUE|YES|ON".Split('|').Contains(removefile.ToUpper()))
             {
                 // Unset read-only protection if it was a temporary file
                 var dinfo = new FileInfo(filename);

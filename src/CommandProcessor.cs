@@ -131,6 +131,11 @@ namespace IFSAurenaAgent
         app.setProblem("Security Error: Requests from host are not trusted.");
         throw new Exception(String.Format("Security Error: Requests from {0} are not trusted. Please install the IFS Aurena Agent again for this host.", host));
       }
+      String svc = (String)request.context.svc;
+      if (!String.IsNullOrEmpty(svc) && !svc.StartsWith(url + "/", StringComparison.OrdinalIgnoreCase)){
+        app.setProblem("Security Error: Requests to another host are not trusted.");
+        throw new Exception(String.Format("Security Error: Requests to {0} are not trusted. The service is not on {1}.", svc, host));
+      }
       whiteListChecked = true;
     }
 

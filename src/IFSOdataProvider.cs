@@ -30,12 +30,12 @@ namespace IFSAurenaAgent
 
         public Task<Stream> GetStreamAsync(string odata)
         {
-            return client.GetStreamAsync(odata);
+            return client.GetStreamAsync(client.BaseAddress + odata);
         }
 
         public Task<HttpResponseMessage> GetAsync(string odata)
         {
-            return client.GetAsync(odata);
+            return client.GetAsync(client.BaseAddress + odata);
         }
 
         public HttpResponseMessage PatchAsync(string odata, HttpContent content, string filename, long length)
@@ -43,7 +43,7 @@ namespace IFSAurenaAgent
             content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             content.Headers.ContentLength = length;
             content.Headers.ContentDisposition = new ContentDispositionHeaderValue("attachment") { FileName = Path.GetFileName(filename) };
-            var request = new HttpRequestMessage(new HttpMethod("PATCH"), odata) { Content = content };
+            var request = new HttpRequestMessage(new HttpMethod("PATCH"), client.BaseAddress + odata) { Content = content };
             return client.SendAsync(request).Result;
         }
 

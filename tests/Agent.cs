@@ -51,14 +51,14 @@ namespace IFSAurenaAgent.Tests
             process.BeginErrorReadLine();
         }
 
-        public void Post(string name, object args)
+        public void Post(string name, object args, string svc = Projections + "Docs.svc")
         {
             var request = new JObject
             {
                 ["command"] = new JObject { ["name"] = name, ["args"] = JToken.FromObject(args) },
                 ["context"] = new JObject
                 {
-                    ["url"] = Server + "/main/ifsapplications/web/page/Documents", ["svc"] = Projections + "Docs.svc",
+                    ["url"] = Server + "/main/ifsapplications/web/page/Documents", ["svc"] = svc,
                     ["cookies"] = "session=tests", ["useragent"] = "tests", ["title"] = "Documents", ["projection"] = "Docs", ["guid"] = "guid-" + name
                 }
             };
@@ -80,17 +80,17 @@ namespace IFSAurenaAgent.Tests
             return Reply();
         }
 
-        // Answers the dialog with that title under Xvfb until the agent replies: clicks at each x, y in it,
-        // then, if a text is given, puts it in place of the text there and presses Return.
-        public JObject Answer(string title, string text, params int[] clicks)
+        // Answers the dialog with that title under Xvfb until the agent replies: focuses it, clicks at each x, y in it,
+        // then, if a text is given, puts it in place of the text in the focused box, and presses the key, if one is given.
+        public JObject Answer(string title, string text, string key, params int[] clicks)
         {
             Task<string> reply = Reading();
             for (int i = 0; i < 5 && !reply.IsCompleted; i++)
             {
                 string actions = "";
                 for (int c = 0; c < clicks.Length; c += 2) actions += $" mousemove --window %1 {clicks[c]} {clicks[c + 1]} click 1 sleep 0.5";
-                Xdotool($"search --sync --name \"^{title}$\" sleep 1{actions}" + (text == null ? "" : " key End key --repeat 40 BackSpace type " + text));
-                if (text != null) Xdotool("sleep 1 key Return");
+                Xdotool($"search --sync --name \"^{title}$\" windowfocus --sync %1 sleep 1{actions}" + (text == null ? "" : " key End key --repeat 40 BackSpace type " + text));
+                if (key != null) Xdotool("sleep 1 key " + key);
                 Task.WhenAny(reply, Task.Delay(5000)).Wait();
             }
             return Parse(reply, 30000);

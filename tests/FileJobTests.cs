@@ -77,7 +77,7 @@ namespace IFSAurenaAgent.Tests
             {
                 agent.Post("Upload", new[] { "Docs.svc/Upload(3)", "", "NO" });
                 // The chooser's path has no drive letter, which CheckUpload refuses.
-                Assert.Equal("Can not open file. Illegal path.", (string)agent.Answer("Upload", chosen, 314, 363)["value"]);
+                Assert.Equal("Can not open file. Illegal path.", (string)agent.Answer("Upload", chosen, "Return")["value"]);
             }
         }
 

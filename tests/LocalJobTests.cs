@@ -61,7 +61,7 @@ namespace IFSAurenaAgent.Tests
             using (var agent = new Agent())
             {
                 agent.Post("ChooseLocalFolder", new[] { "Where to?" });
-                Assert.Equal(Path.Combine(Agent.Home, "Desktop"), (string)agent.Answer("Browse For Folder", null, 85, 72, 175, 296)["value"]);
+                Assert.Equal(Path.Combine(Agent.Home, "Desktop"), (string)agent.Answer("Browse For Folder", null, null, 85, 72, 175, 296)["value"]);
             }
         }
 
@@ -73,9 +73,9 @@ namespace IFSAurenaAgent.Tests
             {
                 File.WriteAllText(Path.Combine(agent.Folder, chosen), "chosen");
                 agent.Post("ChooseLocalFile", new[] { "Pick a file", agent.Folder, "Text|*.txt" });
-                Assert.Equal(Path.Combine(agent.Folder, chosen), (string)agent.Answer("Pick a file", chosen, 314, 363)["value"]);
+                Assert.Equal(Path.Combine(agent.Folder, chosen), (string)agent.Answer("Pick a file", chosen, "Return")["value"]);
                 agent.Post("ChooseLocalFile", new[] { "Pick another", "", "" });
-                Assert.Null((string)agent.Answer("Pick another", null, 521, 391)["value"]);
+                Assert.Null((string)agent.Answer("Pick another", null, "Escape")["value"]);
             }
         }
     }

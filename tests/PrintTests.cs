@@ -45,7 +45,7 @@ namespace IFSAurenaAgent.Tests
             {
                 int before = PrintedCount();
                 agent.Post("DownloadAndPrintTo", new[] { "Pdf(2)", Agent.Unique("print-to.pdf"), "", "" });
-                Assert.Equal("SUCCESS", (string)agent.Answer("Print", null, 303, 281)["status"]);
+                Assert.Equal("SUCCESS", (string)agent.Answer("Print", null, null, 303, 281)["status"]);
                 Assert.True(PrintsOneMore(before));
             }
         }

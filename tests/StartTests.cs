@@ -19,7 +19,7 @@ namespace IFSAurenaAgent.Tests
         }
 
         [Fact]
-        public void CommandsFromAHostThatIsNotListedOrHasAnotherCertificateFail()
+        public void CommandsFromAHostThatIsNotListedOrHasAnotherCertificateOrForAServiceOnAnotherHostFail()
         {
             using (var agent = new Agent(""))
             {
@@ -32,6 +32,13 @@ namespace IFSAurenaAgent.Tests
                 var reply = agent.Call("Echo", "hi");
                 Assert.Equal("FAILED", (string)reply["status"]);
                 Assert.Contains("missmatching", (string)reply["value"]);
+            }
+            using (var agent = new Agent())
+            {
+                agent.Post("Download", new[] { "File(1)/Content", "a.txt", "NO", "NO" }, "https://elsewhere.invalid/main/Docs.svc");
+                var reply = agent.Reply();
+                Assert.Equal("FAILED", (string)reply["status"]);
+                Assert.Contains("are not trusted", (string)reply["value"]);
             }
         }
 
