@@ -16,7 +16,9 @@ fi
 # or cert-sync removes the new one along with it.
 rm -f ~/.config/.mono/new-certs/Trust/"$(openssl x509 -in "$here/erp/cert.pem" -noout -subject_hash)".*
 cert-sync --user "$here/erp/cert.pem" >/dev/null
-pgrep -x cupsd >/dev/null || cupsd
-for i in $(seq 20); do lpstat -r >/dev/null 2>&1 && break; sleep 0.5; done
+# lpstat -r exits 0 either way, and a killed cupsd may linger as a zombie: read what the scheduler says.
+running() { LC_ALL=C lpstat -r 2>/dev/null | grep -qx 'scheduler is running'; }
+running || cupsd
+for i in $(seq 20); do running && break; sleep 0.5; done
 lpstat -p PDF >/dev/null 2>&1 || lpadmin -p PDF -v cups-pdf:/ -E -P /usr/share/ppd/cups-pdf/CUPS-PDF_opt.ppd 2>/dev/null
 lpadmin -d PDF
