@@ -9,4 +9,5 @@ python3 stubs/erp_server.py 2>/dev/null &
 server=$!
 trap 'kill $server' EXIT
 sleep 1
-xvfb-run -a dotnet test tests --no-build
+# -noreset: else Xvfb resets when one test's agent leaves, and the next agent may find no display.
+xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" dotnet test tests --no-build
