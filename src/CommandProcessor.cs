@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using http = System.Net.HttpWebRequest;
 using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using System.IO;
@@ -142,7 +141,7 @@ namespace IFSAurenaAgent
     internal static string GetCertificateHash(String url){
       ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-      var request = (http)WebRequest.Create(url);
+      var request = (HttpWebRequest)WebRequest.Create(url);
       var response = (HttpWebResponse)request.GetResponse();
       response.Close();
       return request.ServicePoint.Certificate.GetCertHashString();
