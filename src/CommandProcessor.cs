@@ -59,46 +59,46 @@ namespace IFSAurenaAgent
 
     [STAThread]
     private object ExecuteMethodByName(String method, dynamic args, dynamic context, ref string version){
-      Type antty = Type.GetType("IFSAurenaAgent.CommandMethods");
-      dynamic instance = Activator.CreateInstance(antty, this.logger, context, this.app);
+      Type commandMethodsType = Type.GetType("IFSAurenaAgent.CommandMethods");
+      dynamic instance = Activator.CreateInstance(commandMethodsType, this.logger, context, this.app);
       
-      MethodInfo info = antty.GetMethod(method);
+      MethodInfo info = commandMethodsType.GetMethod(method);
       if (info == null){
         throw new System.Exception("Illegal Agent Command: The command was not found. Either you have misspelled it or you do not have access to execute it.");
       }
 
       if (args.GetType() == typeof(JArray)){
-        List<object> Array = new List<object>();
+        List<object> values = new List<object>();
         int i = 0;
         foreach (ParameterInfo pm in info.GetParameters()){
           if (args.Count > i){
-            Array.Add(args[i].ToObject<object>());
+            values.Add(args[i].ToObject<object>());
           }
           else
           {
-            Array.Add(string.Empty);
+            values.Add(string.Empty);
           }
           ++i;
         }
-        args = Array.ToArray();
+        args = values.ToArray();
       }else{
-        List<object> Array = new List<object>();
+        List<object> values = new List<object>();
         foreach (ParameterInfo pi in info.GetParameters()){
           bool found = false;
-          foreach (JProperty ja in args)
+          foreach (JProperty property in args)
           {
-            if(ja.Name == pi.Name){
-              Array.Add(((object)ja.Value).ToString());
+            if(property.Name == pi.Name){
+              values.Add(property.Value.ToString());
               found = true;
             }
           }
           if(!found){
-            Array.Add(string.Empty);
+            values.Add(string.Empty);
           }
         }
-        args = Array.ToArray();
+        args = values.ToArray();
       }
-      version = (String)antty.GetField("VERSION").GetValue(instance);
+      version = (String)commandMethodsType.GetField("VERSION").GetValue(instance);
       return info.Invoke(instance, args);
     }
 
