@@ -92,8 +92,7 @@ namespace IFSAurenaAgent
         {
 			lock (threadlock)
 			{
-				string[] last = new string[buffer.Count];
-				last = buffer.ToArray();
+				string[] last = buffer.ToArray();
 				buffer.Clear();
 				return last;
 			}
