@@ -402,7 +402,7 @@ namespace IFSAurenaAgent
                 psi.CreateNoWindow = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 psi.Verb = "Print";
-                var p = Process.Start(psi); // will use default print handling
+                Process.Start(psi); // will use default print handling
             }
         }
 
@@ -473,7 +473,7 @@ namespace IFSAurenaAgent
                         for (short i = 0; i < copies; i++)
                         {
                             // IFS suggest to use one process per copy since some apps don't support multiple copies
-                            var p = Process.Start(psi); // will use printto handling of associated application
+                            Process.Start(psi); // will use printto handling of associated application
                         }
                     }
                 }
