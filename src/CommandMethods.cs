@@ -393,8 +393,8 @@ namespace IFSAurenaAgent
             if (finfo.Extension.ToLower().Equals(".pdf") && (printpdfusingwindowsdefault == "False" || string.IsNullOrEmpty(printpdfusingwindowsdefault)))
             {
                 // Use build-in print handling for pdf (with optional pdfium support)
-                var printer = new PrintHandler();
-                printer.print(filename, null, 1, null, logger);
+                var printHandler = new PrintHandler();
+                printHandler.print(filename, null, 1, null, logger);
             }
             else
             {
@@ -460,8 +460,8 @@ namespace IFSAurenaAgent
                     if (finfo.Extension.ToLower().Equals(".pdf"))
                     {
                         // Got to the builtin print-handling for directprint of pdf-files: not dependent on associated applications
-                        var printer2 = new PrintHandler();
-                        printer2.print(filename, printer, copies, null, logger);
+                        var printHandler = new PrintHandler();
+                        printHandler.print(filename, printer, copies, null, logger);
                     }
                     else
                     {
@@ -483,9 +483,9 @@ namespace IFSAurenaAgent
         public string[] EnumeratePrinters()
         {
             var printers = new List<string>();
-            foreach (string pk in PrinterSettings.InstalledPrinters)
+            foreach (string printerName in PrinterSettings.InstalledPrinters)
             {
-                printers.Add(pk);
+                printers.Add(printerName);
             }
             return printers.ToArray();
         }
@@ -497,27 +497,27 @@ namespace IFSAurenaAgent
             ps.PrinterName = printer;
             var pi = new PrinterInfo();
             var b = new System.Text.StringBuilder();
-            foreach (PaperSource pk in ps.PaperSources)
+            foreach (PaperSource source in ps.PaperSources)
             {
                 if (b.Length > 0)
                 {
                     b.Append(",");
                 }
-                b.Append(pk.RawKind);
+                b.Append(source.RawKind);
                 b.Append(";");
-                b.Append(pk.Kind);
+                b.Append(source.Kind);
                 b.Append(";");
-                b.Append(pk.SourceName);
+                b.Append(source.SourceName);
             }
             pi.Trays = b.ToString();
             b.Clear();
-            foreach (PaperSize pk in ps.PaperSizes)
+            foreach (PaperSize size in ps.PaperSizes)
             {
                 if (b.Length > 0)
                 {
                     b.Append(",");
                 }
-                b.Append(pk.PaperName);
+                b.Append(size.PaperName);
             }
             pi.Sizes = b.ToString();
             pi.Name = ps.PrinterName;
