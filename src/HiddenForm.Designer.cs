@@ -1,9 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using PdfPrintingNet;
-using Ifs.Application.Docman;
-using Ifs.Fnd.Mail;
-using Newtonsoft.Json;
 
 namespace IFSAurenaAgent
 {
